@@ -38,6 +38,9 @@ namespace Windows.Services.Store
             }
         }
 
+        // The catalogue's Application line is the app itself.
+        private StoreProduct App => products?.FirstOrDefault(p => "Application" == p.ProductKind);
+
         public static StoreContext GetDefault()
         {
             return new StoreContext();
@@ -56,7 +59,7 @@ namespace Windows.Services.Store
             {
                 return Task.FromResult(new StoreProductResult { ExtendedError = storeError });
             }
-            var app = products.FirstOrDefault(p => "Application" == p.ProductKind);
+            var app = App;
             if (null == app)
             {
                 return Task.FromResult(new StoreProductResult { ExtendedError = new Exception("The catalogue holds no Application.") });
@@ -66,7 +69,7 @@ namespace Windows.Services.Store
 
         public Task<StoreAppLicense> GetAppLicenseAsync()
         {
-            var app = products?.FirstOrDefault(p => "Application" == p.ProductKind);
+            var app = App;
             return Task.FromResult(new StoreAppLicense { IsActive = true, IsTrial = null == app || !app.IsInUserCollection });
         }
 
