@@ -375,14 +375,15 @@ namespace HmStoreChecker
                 var users = await User.FindAllAsync(UserType.LocalUser, UserAuthenticationStatus.LocallyAuthenticated);
                 var tmpUser = users.FirstOrDefault();
                 string userIdStr = null;
-                userIdStr = await tmpUser.GetPropertyAsync(KnownUserProperties.AccountName) as string;
+                // With no user found, every step is skipped and [U:3] follows.
+                userIdStr = null == tmpUser ? null : await tmpUser.GetPropertyAsync(KnownUserProperties.AccountName) as string;
                 // Names are tried in order: account name, display name, then "last first". Each
                 // later step runs only while the name is still blank.
                 if (!string.IsNullOrWhiteSpace(userIdStr))
                 {
                     Console.WriteLine("[U:0]AccountName");
                 }
-                if (string.IsNullOrWhiteSpace(userIdStr))
+                if (null != tmpUser && string.IsNullOrWhiteSpace(userIdStr))
                 {
                     userIdStr = await tmpUser.GetPropertyAsync(KnownUserProperties.DisplayName) as string;
                     if (!string.IsNullOrWhiteSpace(userIdStr))
@@ -390,7 +391,7 @@ namespace HmStoreChecker
                         Console.WriteLine("[U:1]DisplayName");
                     }
                 }
-                if (string.IsNullOrWhiteSpace(userIdStr))
+                if (null != tmpUser && string.IsNullOrWhiteSpace(userIdStr))
                 {
                     var lastNameObj = await tmpUser.GetPropertyAsync(KnownUserProperties.LastName);
                     var firstNameObj = await tmpUser.GetPropertyAsync(KnownUserProperties.FirstName);

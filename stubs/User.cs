@@ -38,11 +38,16 @@ namespace Windows.System
         };
 
         /// <summary>
-        /// The one user here is local and locally authenticated, so it is all that is found.
+        /// The local, locally authenticated users. Only a test's own call empties it.
+        /// </summary>
+        public static readonly List<User> LocalUsers = new List<User> { new User() };
+
+        /// <summary>
+        /// The users here are all local and locally authenticated, so all are found.
         /// </summary>
         public static Task<IReadOnlyList<User>> FindAllAsync(UserType type, UserAuthenticationStatus status)
         {
-            return Task.FromResult<IReadOnlyList<User>>(new[] { new User() });
+            return Task.FromResult<IReadOnlyList<User>>(LocalUsers.ToArray());
         }
 
         /// <summary>

@@ -35,6 +35,10 @@ namespace Tests
             StoreContext.UserCollection.Clear();
             User.Properties.Clear();
             User.Properties[KnownUserProperties.AccountName] = Environment.UserName;
+            if (0 == User.LocalUsers.Count)
+            {
+                User.LocalUsers.Add(new User());
+            }
         }
 
         private static string[] Run(params string[] args)
@@ -140,6 +144,8 @@ namespace Tests
             User.Properties[KnownUserProperties.LastName] = "";
             User.Properties[KnownUserProperties.FirstName] = "";
             Assert.Equal(new[] { "[U:3]Nothing", "User= ", "/END" }, Run("0", "30", "U"));
+            User.LocalUsers.Clear();
+            Assert.Equal(new[] { "[U:3]Nothing", "User=", "/END" }, Run("0", "30", "U"));
         }
 
         [Fact]
