@@ -62,17 +62,17 @@ namespace HmStoreChecker
                     hwnd = FindWindow(strHwnd, null);
                 }
 
-                int nMs = 0;
-                var strMs = args[1];
-                for (int i = 0; i < strMs.Length; i++)
+                int nSeconds = 0;
+                var strSeconds = args[1];
+                for (int i = 0; i < strSeconds.Length; i++)
                 {
-                    nMs *= 10;
-                    nMs += (int)(strMs[i] - '0');
+                    nSeconds *= 10;
+                    nSeconds += (int)(strSeconds[i] - '0');
                 }
                 // An empty or "0" timeout argument both parse to 0 and fall back to 900 seconds.
-                if (0 == nMs)
+                if (0 == nSeconds)
                 {
-                    nMs = 900;
+                    nSeconds = 900;
                 }
                 var strCommand = args[2];
 
@@ -91,9 +91,9 @@ namespace HmStoreChecker
                             strStoreIds[i] = args[3 + (i * 2)];
                             strActiveDefaults[i] = args[3 + (i * 2) + 1];
                         }
-                        // nMs is counted in seconds, so "30" gives a wait of 30 * 1000 = 30000 ms
+                        // The timeout is in seconds, so "30" gives a wait of 30 * 1000 = 30000 ms
                         // and the default 900 gives 15 minutes.
-                        StoreCheckMulti(hwnd, strCommand, strStoreIds, strActiveDefaults).Wait(nMs * 1000);
+                        StoreCheckMulti(hwnd, strCommand, strStoreIds, strActiveDefaults).Wait(nSeconds * 1000);
                         // Returns before the shared "/END" line because the JSON closing line
                         // already carries "/END" as its last member.
                         return;
@@ -112,7 +112,7 @@ namespace HmStoreChecker
                     }
                     // Wait returns once the timeout passes whether or not the task has finished,
                     // and "/END" is printed either way.
-                    StoreCheck(hwnd, strCommand, strStoreId).Wait(nMs * 1000);
+                    StoreCheck(hwnd, strCommand, strStoreId).Wait(nSeconds * 1000);
                 }
             }
             Console.WriteLine("/END");
