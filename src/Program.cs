@@ -67,7 +67,7 @@ namespace HmStoreChecker
                 for (int i = 0; i < strSeconds.Length; i++)
                 {
                     nSeconds *= 10;
-                    nSeconds += (int)(strSeconds[i] - '0');
+                    nSeconds += strSeconds[i] - '0';
                 }
                 // An empty or "0" timeout argument both parse to 0 and fall back to 900 seconds.
                 if (0 == nSeconds)
