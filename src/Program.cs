@@ -212,14 +212,14 @@ namespace HmStoreChecker
             {
                 // Gives the same lines and [Q:n] codes as "Q", so the caller parses both alike,
                 // then adds the product's extended JSON at the end.
-                var getStoreProductForCurrentAppResult = await context.GetStoreProductForCurrentAppAsync();
-                if (null != getStoreProductForCurrentAppResult.ExtendedError)
+                var result = await context.GetStoreProductForCurrentAppAsync();
+                if (null != result.ExtendedError)
                 {
-                    Console.WriteLine("[Q:0]ExtendedError: " + getStoreProductForCurrentAppResult.ExtendedError.Message);
+                    Console.WriteLine("[Q:0]ExtendedError: " + result.ExtendedError.Message);
                 }
                 else
                 {
-                    Console.WriteLine("@PRICE=" + getStoreProductForCurrentAppResult.Product.Price.FormattedPrice);
+                    Console.WriteLine("@PRICE=" + result.Product.Price.FormattedPrice);
                     var appLicense = await context.GetAppLicenseAsync();
                     Console.WriteLine("Active=" + appLicense.IsActive);
                     Console.WriteLine("Trial=" + appLicense.IsTrial);
@@ -239,7 +239,7 @@ namespace HmStoreChecker
                         Console.WriteLine("[Q:3]Inactive license");
                     }
 
-                    Console.WriteLine(getStoreProductForCurrentAppResult.Product.ExtendedJsonData);
+                    Console.WriteLine(result.Product.ExtendedJsonData);
                 }
             }
             else if ("P" == strCommand)
