@@ -373,42 +373,41 @@ namespace HmStoreChecker
             else if ("U" == strCommand)
             {
                 var users = await User.FindAllAsync(UserType.LocalUser, UserAuthenticationStatus.LocallyAuthenticated);
-                var tmpUser = users.FirstOrDefault();
-                string userIdStr = null;
+                var user = users.FirstOrDefault();
                 // With no user found, every step is skipped and [U:3] follows.
-                userIdStr = null == tmpUser ? null : await tmpUser.GetPropertyAsync(KnownUserProperties.AccountName) as string;
+                string userName = null == user ? null : await user.GetPropertyAsync(KnownUserProperties.AccountName) as string;
                 // Names are tried in order: account name, display name, then "last first". Each
                 // later step runs only while the name is still blank.
-                if (!string.IsNullOrWhiteSpace(userIdStr))
+                if (!string.IsNullOrWhiteSpace(userName))
                 {
                     Console.WriteLine("[U:0]AccountName");
                 }
-                if (null != tmpUser && string.IsNullOrWhiteSpace(userIdStr))
+                if (null != user && string.IsNullOrWhiteSpace(userName))
                 {
-                    userIdStr = await tmpUser.GetPropertyAsync(KnownUserProperties.DisplayName) as string;
-                    if (!string.IsNullOrWhiteSpace(userIdStr))
+                    userName = await user.GetPropertyAsync(KnownUserProperties.DisplayName) as string;
+                    if (!string.IsNullOrWhiteSpace(userName))
                     {
                         Console.WriteLine("[U:1]DisplayName");
                     }
                 }
-                if (null != tmpUser && string.IsNullOrWhiteSpace(userIdStr))
+                if (null != user && string.IsNullOrWhiteSpace(userName))
                 {
-                    var lastNameObj = await tmpUser.GetPropertyAsync(KnownUserProperties.LastName);
-                    var firstNameObj = await tmpUser.GetPropertyAsync(KnownUserProperties.FirstName);
+                    var lastNameObj = await user.GetPropertyAsync(KnownUserProperties.LastName);
+                    var firstNameObj = await user.GetPropertyAsync(KnownUserProperties.FirstName);
                     // If both name parts are null, the result is " ", which counts as whitespace,
                     // so [U:3] follows.
-                    userIdStr = string.Format("{0} {1}", lastNameObj, firstNameObj);
-                    if (!string.IsNullOrWhiteSpace(userIdStr))
+                    userName = string.Format("{0} {1}", lastNameObj, firstNameObj);
+                    if (!string.IsNullOrWhiteSpace(userName))
                     {
                         Console.WriteLine("[U:2]LastName+FirstName");
                     }
                 }
-                if (string.IsNullOrWhiteSpace(userIdStr))
+                if (string.IsNullOrWhiteSpace(userName))
                 {
                     Console.WriteLine("[U:3]Nothing");
                 }
                 // Printed in every case, with an empty or blank name when nothing was found.
-                Console.WriteLine("User=" + userIdStr);
+                Console.WriteLine("User=" + userName);
             }
         }
     }
