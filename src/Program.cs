@@ -131,7 +131,7 @@ namespace HmStoreChecker
             {
                 // Only durable add-ons are requested. The result is keyed by store id and becomes
                 // the SKU_ part of each member name.
-                var itemKinds = new List<string>(new string[] { "Durable" });
+                var itemKinds = new List<string> { "Durable" };
                 var result = await context.GetStoreProductsAsync(itemKinds, storeIds);
                 if (null != result.ExtendedError)
                 {
